@@ -33,8 +33,8 @@ public class SystemInfoCollector
             AgentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0"
         };
 
-        // Any exception in this block skips every later hardware and network step, so a WMI
-        // failure on the OS query leaves CPU, disk and network empty too.
+        // Any exception in this block skips every later hardware step, so a WMI failure on the OS
+        // query leaves CPU and disk empty too; the network has its own try below.
         try
         {
             // === OS ===
@@ -97,6 +97,14 @@ public class SystemInfoCollector
                 }
             }
 
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error collecting system info");
+        }
+
+        try
+        {
             // === Red ===
             var nic = NetworkInterface.GetAllNetworkInterfaces()
                 .FirstOrDefault(n =>
