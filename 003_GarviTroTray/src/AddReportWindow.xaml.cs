@@ -83,6 +83,29 @@ namespace GarviTro.Tray
             }
         }
 
+        private void BtnSave_Click(object sender, RoutedEventArgs e)
+        {
+            string name = TxtReportName.Text.Trim();
+            string sql = TxtSqlQuery.Text.Trim();
+            if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(sql))
+            {
+                MessageBox.Show("El reporte necesita un nombre y una consulta SQL.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            CreatedReport = new SpecialReportDto
+            {
+                Id = "local-" + Guid.NewGuid().ToString("N"),
+                Name = name,
+                Description = TxtReportDescription.Text.Trim(),
+                SystemCategory = _selectedSystem,
+                SqlQuery = sql,
+                IsBuiltIn = false
+            };
+            this.DialogResult = true;
+            this.Close();
+        }
+
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
             this.DialogResult = false;

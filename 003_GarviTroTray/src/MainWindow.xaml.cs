@@ -935,6 +935,72 @@ namespace GarviTro.Tray
             }
         }
 
+        private async void BtnSubmitAppointment_Click(object sender, RoutedEventArgs e)
+        {
+            if (CboAppointmentSlot.SelectedItem is not SchedulingSlotDto slot)
+            {
+                System.Windows.MessageBox.Show("Selecciona un horario disponible para tu cita.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            var description = TxtAppointmentDescription.Text.Trim();
+            if (string.IsNullOrWhiteSpace(description))
+            {
+                System.Windows.MessageBox.Show("Describe brevemente el problema o tema de la cita.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            BtnSubmitAppointment.IsEnabled = false;
+            SetBusy(true, "Agendando tu cita en el Portal Nexo...");
+            try
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Post, "lite/appointments");
+                req.Headers.Add("x-device-id", _state.MachineId);
+                req.Headers.Add("x-device-secret", _state.DeviceSecret);
+                if (!string.IsNullOrEmpty(_state.UserId))
+                {
+                    req.Headers.Add("x-user-id", _state.UserId);
+                }
+                req.Content = JsonContent.Create(new
+                {
+                    startsAt = slot.StartsAt,
+                    endsAt = slot.EndsAt,
+                    durationHours = slot.DurationHours,
+                    advisorUri = slot.AdvisorUri,
+                    eventTypeUri = slot.EventTypeUri,
+                    requestedSystem = (CboAppointmentSystem.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "",
+                    meetingType = (CboMeetingType.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "",
+                    contactPhone = TxtAppointmentPhone.Text.Trim(),
+                    description
+                });
+
+                var response = await _http.SendAsync(req);
+                var raw = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode)
+                {
+                    string err = "No se pudo agendar la cita.";
+                    try { var eNode = System.Text.Json.JsonDocument.Parse(raw).RootElement; err = eNode.GetProperty("error").GetString() ?? err; } catch { }
+                    System.Windows.MessageBox.Show(err, "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    SetBusy(false, err);
+                    BtnSubmitAppointment.IsEnabled = true;
+                    return;
+                }
+
+                var appointment = System.Text.Json.JsonSerializer.Deserialize<RecentAppointmentDto>(raw, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                var folio = appointment?.InternalFolio ?? appointment?.Id ?? "";
+                TxtAppointmentDescription.Clear();
+                SetBusy(false, $"✅ Cita agendada ({slot.FullDisplay}) · Folio {folio}.");
+                System.Windows.MessageBox.Show($"Tu cita quedó agendada: {slot.FullDisplay}.\n\nFolio: {folio}", "Cita Agendada", MessageBoxButton.OK, MessageBoxImage.Information);
+                // Recargar horarios y saldo de horas tras la reservación.
+                await LoadAppointmentDataAsync();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("Error al agendar la cita: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                SetBusy(false, "Error de conexión.");
+                BtnSubmitAppointment.IsEnabled = true;
+            }
+        }
+
         // ================= REPORTES ESPECIALES & REPORTES A MEDIDA =================
 
         private async void BtnOpenSpecialReportsView_Click(object sender, RoutedEventArgs e)
@@ -1085,6 +1151,14 @@ namespace GarviTro.Tray
         }
 
         /// <summary>
+        /// Tag del sistema elegido; "TODOS" mientras el combo aún no existe (durante InitializeComponent).
+        /// </summary>
+        private string GetSelectedContpaqiSystemCode()
+        {
+            return (CboContpaqiSystem?.SelectedItem as ComboBoxItem)?.Tag as string ?? "TODOS";
+        }
+
+        /// <summary>
         /// The SQL connection and selection are saved before every SQL action, so later actions and
         /// the next launch reuse them.
         /// </summary>
@@ -1149,7 +1223,7 @@ namespace GarviTro.Tray
             if (CboContpaqiCompany == null) return;
 
             var sysCode = GetSelectedContpaqiSystemCode();
-            var filtered = _allLoadedCompanies.Where(c => c.IsGeneralPlaceholder || sysCode == "TODOS" || c.SystemCode.Equals(sysCode, StringComparison.OrdinalIgnoreCase)).ToList();
+            var filtered = _allLoadedCompanies.Where(c => c.IsGeneralPlaceholder || sysCode == "TODOS" || c.SystemCode.Split('_').Contains(sysCode, StringComparer.OrdinalIgnoreCase)).ToList();
             
             // The filtered list is never empty, so the combo always has something to select.
             if (filtered.Count == 0)

@@ -176,6 +176,29 @@ public class SchedulingSlotDto
     public string FullDisplay => $"{DateLabel} · {Label} ({AdvisorName})";
 }
 
+/// <summary>Reporte SQL del portal o agregado localmente por el cliente.</summary>
+public class SpecialReportDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string SystemCategory { get; set; } = "";
+    public string SqlQuery { get; set; } = "";
+    public bool IsBuiltIn { get; set; }
+}
+
+/// <summary>Respuesta de lite/appointments: cuenta vinculada, horarios y saldo de horas.</summary>
+public class LiteAppointmentsInfoDto
+{
+    public bool Linked { get; set; }
+    public string? AccountName { get; set; }
+    public string? ContactPhone { get; set; }
+    public List<SchedulingSlotDto> Slots { get; set; } = new();
+    public bool CanSchedule { get; set; }
+    public decimal AvailableHours { get; set; }
+    public string Message { get; set; } = "";
+}
+
 public class RecentAppointmentDto
 {
     public string Id { get; set; } = "";

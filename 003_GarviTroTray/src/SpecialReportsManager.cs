@@ -296,6 +296,7 @@ ORDER BY [Sistema], [Usuario];";
         {
             DataSource = serverInstance.Trim(),
             InitialCatalog = string.IsNullOrWhiteSpace(initialCatalog) ? "master" : initialCatalog.Trim(),
+            TrustServerCertificate = true,
             ConnectTimeout = 12
         };
 

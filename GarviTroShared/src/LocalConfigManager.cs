@@ -17,6 +17,9 @@ public class LocalSettings
     /// <summary>Días permitidos (DayOfWeek, 0 = domingo); null significa todos los días.</summary>
     public List<int>? AutoRestartDays { get; set; }
     public string? LastAutoRestartDate { get; set; }
+    /// <summary>Servidor Relay de RustDesk ("host" o "host:puerto" para la prueba de conexión).</summary>
+    public string RustDeskRelayHost { get; set; } = "203.0.113.10";
+    public string RustDeskRelayKey { get; set; } = "";
 }
 
 public static class LocalConfigManager
@@ -36,6 +39,7 @@ public static class LocalConfigManager
                 {
                     settings.WatchdogServices ??= new();
                     settings.AutoRestartTime ??= "";
+                    if (string.IsNullOrWhiteSpace(settings.RustDeskRelayHost)) settings.RustDeskRelayHost = new LocalSettings().RustDeskRelayHost;
                     return settings;
                 }
             }

@@ -1,12 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using GarviTro.Shared;
 using GarviTro.Shared.Ipc;
 using GarviTro.Shared.Models;
+
+// The tests share DataDir and the process's TMPDIR: never run two at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GarviTro.Tests;
 
@@ -16,8 +17,11 @@ namespace GarviTro.Tests;
 /// </summary>
 public sealed class ServiceHarness : IDisposable
 {
-    public string Scratch { get; } = Path.Combine(Path.GetTempPath(), "garvitro-tests", Guid.NewGuid().ToString("N"));
-    public string TempDir => Path.Combine(Scratch, "tmp");
+    private static readonly string RunRoot = Path.Combine(Path.GetTempPath(), "garvitro-tests", Guid.NewGuid().ToString("N"));
+    public string Scratch { get; } = Path.Combine(RunRoot, Guid.NewGuid().ToString("N"));
+    // One temp folder for the whole run, emptied for each test: .NET fixes a process's pipe folder
+    // (the temp folder off Windows) at its first pipe.
+    public string TempDir => Path.Combine(RunRoot, "tmp");
     public string ScmDir => Path.Combine(Scratch, "scm");
     public string PortalUrl { get; } = $"http://127.0.0.1:{FreePort()}";
 
@@ -29,6 +33,7 @@ public sealed class ServiceHarness : IDisposable
 
     public ServiceHarness()
     {
+        if (Directory.Exists(TempDir)) Directory.Delete(TempDir, true);
         Directory.CreateDirectory(TempDir);
         Directory.CreateDirectory(ScmDir);
         if (Directory.Exists(LocalConfigManager.DataDir)) Directory.Delete(LocalConfigManager.DataDir, true);
@@ -113,12 +118,8 @@ public sealed class ServiceHarness : IDisposable
 
     public static string ReadAlert() => File.Exists(DataFile("tray_alert.txt")) ? File.ReadAllText(DataFile("tray_alert.txt")) : "";
 
-    public static DeviceCredentials? ReadCredentials()
-    {
-        if (!File.Exists(DataFile("credentials.dat"))) return null;
-        var raw = ProtectedData.Unprotect(File.ReadAllBytes(DataFile("credentials.dat")), null, DataProtectionScope.LocalMachine);
-        return JsonSerializer.Deserialize<DeviceCredentials>(Encoding.UTF8.GetString(raw));
-    }
+    /// <summary>credentials.dat as the tray reads it.</summary>
+    public static DeviceCredentials? ReadCredentials() => GarviTro.Tray.MonitorStateStore.LoadServiceCredentials();
 
     /// <summary>Appends a message to DataDir/tray_cmd_queue.txt, as a shell or the tray does when the pipe is down.</summary>
     public static void QueueMessage(IpcMessageType type, string payload) =>

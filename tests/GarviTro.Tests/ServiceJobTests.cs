@@ -168,16 +168,18 @@ public class ServiceJobTests
         string planted = Path.Combine(h.TempDir, "keep.tmp");
         File.WriteAllText(planted, "x");
 
-        Tray("RESTART_CONTPAQI");
         Tray("CLEAR_TEMP");
         if (allowed)
         {
             Assert.True(ServiceHarness.WaitFor(() => ServiceHarness.ReadAlert().Contains("CLEAR_TEMP se ejecutó con éxito"), 10));
             Assert.False(File.Exists(planted));
-            Assert.True(ServiceHarness.WaitFor(() => h.ScmStatus("AppKeyLicenseServer") == "Running", 10));
+            Tray("RESTART_CONTPAQI");
+            Assert.True(ServiceHarness.WaitFor(() => ServiceHarness.ReadAlert().Contains("RESTART_CONTPAQI se ejecutó con éxito"), 10));
+            Assert.Equal("Running", h.ScmStatus("AppKeyLicenseServer"));
         }
         else
         {
+            Tray("RESTART_CONTPAQI");
             Thread.Sleep(4000);
             Assert.True(File.Exists(planted));
             Assert.Equal("Stopped", h.ScmStatus("AppKeyLicenseServer"));
