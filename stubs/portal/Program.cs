@@ -41,7 +41,9 @@ void Print(string line)
 
 object Register(string deviceId, JsonElement body, string? accountName)
 {
-    var device = new Device(deviceId, Convert.ToHexString(RandomNumberGenerator.GetBytes(24)), Str(body, "hostname"), new Queue<string>(commands));
+    // A device enrolled again keeps the commands it has not received yet.
+    var pending = devices.TryGetValue(deviceId, out var known) ? known.Pending : new Queue<string>(commands);
+    var device = new Device(deviceId, Convert.ToHexString(RandomNumberGenerator.GetBytes(24)), pending);
     devices[deviceId] = device;
     return new { deviceId, deviceSecret = device.Secret, accountId = accountName == null ? null : "acc-" + deviceId[..8], accountName, userId = (string?)null };
 }
@@ -112,4 +114,4 @@ api.MapGet("/agent/latest", () =>
 
 app.Run();
 
-record Device(string Id, string Secret, string Hostname, Queue<string> Pending);
+record Device(string Id, string Secret, Queue<string> Pending);
