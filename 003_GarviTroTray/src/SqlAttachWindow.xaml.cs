@@ -344,9 +344,11 @@ public partial class SqlAttachWindow : Window
             {
                 while (await reader.ReadAsync())
                 {
-                    // For payroll the catalog column RutaEmpresa is read, and the trimmed value is
-                    // used as the database name searched for as "<value>.mdf".
-                    string val = reader[0]?.ToString()?.Trim() ?? "";
+                    // For payroll the catalog column RutaEmpresa is read; as in the reports'
+                    // company list, its last folder is the database name searched for as
+                    // "<value>.mdf" (a value without a slash is the name itself).
+                    string val = reader[0]?.ToString()?.Trim().TrimEnd('\\', '/') ?? "";
+                    val = val.Substring(Math.Max(val.LastIndexOf('\\'), val.LastIndexOf('/')) + 1).Trim();
                     if (!string.IsNullOrWhiteSpace(val)) companyNamesFromCatalog.Add(val);
                 }
             }
