@@ -92,11 +92,11 @@ namespace GarviTro.Tray
         {
             try
             {
-                if (File.Exists(AlertFile) && File.GetLastWriteTimeUtc(AlertFile) != _lastAlertWriteUtc)
+                var alertWritten = File.GetLastWriteTimeUtc(AlertFile);
+                if (File.Exists(AlertFile) && alertWritten != _lastAlertWriteUtc)
                 {
-                    var written = File.GetLastWriteTimeUtc(AlertFile);
                     string message = File.ReadAllText(AlertFile).Trim();
-                    _lastAlertWriteUtc = written;
+                    _lastAlertWriteUtc = alertWritten;
                     if (message.Length > 0)
                     {
                         _window.NotifyServiceAlert(message);
@@ -104,11 +104,11 @@ namespace GarviTro.Tray
                     }
                 }
 
-                if (File.Exists(SettingsFile) && File.GetLastWriteTimeUtc(SettingsFile) != _lastSettingsWriteUtc)
+                var settingsWritten = File.GetLastWriteTimeUtc(SettingsFile);
+                if (File.Exists(SettingsFile) && settingsWritten != _lastSettingsWriteUtc)
                 {
-                    var written = File.GetLastWriteTimeUtc(SettingsFile);
                     var settings = JsonSerializer.Deserialize<DeviceSettings>(File.ReadAllText(SettingsFile), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                    _lastSettingsWriteUtc = written;
+                    _lastSettingsWriteUtc = settingsWritten;
                     if (settings != null) _window.ApplyRemoteDeviceSettings(settings);
                 }
             }

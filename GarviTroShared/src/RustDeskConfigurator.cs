@@ -141,11 +141,12 @@ public static class RustDeskConfigurator
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RustDesk", "config", "RustDesk2.toml"),
             @"C:\Windows\ServiceProfiles\LocalService\AppData\Roaming\RustDesk\config\RustDesk2.toml"
         };
+        string quotedHost = $"'{RelayHostName}'";
         try
         {
             return configFiles.Where(File.Exists).Any(f => File.ReadAllLines(f).Any(line =>
                 line.Trim().StartsWith("custom-rendezvous-server", StringComparison.OrdinalIgnoreCase)
-                && line.Contains($"'{RelayHostName}'")));
+                && line.Contains(quotedHost)));
         }
         catch
         {
@@ -157,10 +158,11 @@ public static class RustDeskConfigurator
     private static async Task<bool> ApplyRelayConfigurationAsync(string exe)
     {
         var settings = LocalConfigManager.Load();
+        string host = RelayHostName;
         var commands = new List<string>
         {
-            $"\"{exe}\" --option custom-rendezvous-server {RelayHostName}",
-            $"\"{exe}\" --option relay-server {RelayHostName}"
+            $"\"{exe}\" --option custom-rendezvous-server {host}",
+            $"\"{exe}\" --option relay-server {host}"
         };
         if (!string.IsNullOrWhiteSpace(settings.RustDeskRelayKey))
             commands.Add($"\"{exe}\" --option key {settings.RustDeskRelayKey.Trim()}");
