@@ -74,11 +74,14 @@ namespace GarviTro.Installer
             TryRun(() => File.Delete(ShortcutPath));
             TryRun(() => Registry.LocalMachine.DeleteSubKeyTree(UninstallKeyPath, false));
             TryRun(() => Directory.Delete(LocalConfigManager.DataDir, true));
-            // El instalador corre desde la carpeta del programa: se borra cuando este proceso ya terminó.
-            TryRun(() => Process.Start(new ProcessStartInfo("cmd.exe", $"/c timeout /t 5 /nobreak >nul & rmdir /s /q \"{InstallDir}\"")
+            // El instalador corre desde la carpeta del programa: se borra cuando este proceso ya terminó,
+            // por mucho que siga abierto el mensaje final.
+            TryRun(() => Process.Start(new ProcessStartInfo("powershell.exe",
+                $"-NoProfile -NonInteractive -Command \"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '{InstallDir}' -Recurse -Force\"")
             {
                 UseShellExecute = false,
-                CreateNoWindow = true
+                CreateNoWindow = true,
+                WorkingDirectory = Environment.SystemDirectory
             }));
         });
 

@@ -52,7 +52,7 @@ public sealed class ServiceHarness : IDisposable
         }
     }
 
-    private static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+    public static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
 
     public void AddScmService(string name, string displayName, string status) =>
         File.WriteAllLines(Path.Combine(ScmDir, name), [displayName, status]);
