@@ -160,9 +160,9 @@ namespace GarviTro.Tray
             Dispatcher.Invoke(() =>
             {
                 UpdateAccountHeaderUI();
-                // The IsVisible check keeps a window started hidden in the tray from switching to
-                // login. The prompt only appears if the window is actually shown.
-                if (!IsAccountLinked && IsVisible)
+                // Only the post-install launch (--post-install) switches to login; the IsVisible check
+                // keeps a window started hidden in the tray from doing so.
+                if (!IsAccountLinked && IsVisible && IsPostInstallLaunch)
                 {
                     BannerPostInstallWelcome.Visibility = Visibility.Visible;
                     // On the post-install path, the back button turns into a "skip linking"
@@ -1168,9 +1168,10 @@ namespace GarviTro.Tray
             _state.SqlUser = TxtSqlUser.Text.Trim();
             _state.SqlPassword = TxtSqlPassword.Password;
             _state.SelectedContpaqiSystem = GetSelectedContpaqiSystemCode();
-            // With no company selected, an empty database name is saved, so no company is
-            // reselected on the next load.
-            _state.SelectedCompanyDatabase = GetSelectedContpaqiCompany()?.DatabaseName ?? "";
+            // Only a real company is remembered: with no company or the general entry selected, the
+            // last real one stays, so RefreshCompanyComboBoxFilter reselects it on the next load.
+            var company = GetSelectedContpaqiCompany();
+            if (company != null && !company.IsGeneralPlaceholder) _state.SelectedCompanyDatabase = company.DatabaseName;
             MonitorStateStore.SaveState(_state);
         }
 

@@ -222,9 +222,8 @@ namespace GarviTro.Tray
                         string[] lines = Array.Empty<string>();
                         try { lines = File.ReadAllLines(logFile, Encoding.UTF8); } catch { }
 
-                        // Only lines past seenLines are new. A failed read leaves lines empty, and
-                        // seenLines is still set to its length, so progress resets to 0 and
-                        // earlier lines repeat on the next read.
+                        // Only lines past seenLines are new. A failed read leaves lines empty and
+                        // seenLines where it was, so no earlier line is relayed twice.
                         for (int i = seenLines; i < lines.Length; i++)
                         {
                             string line = lines[i].Trim();
@@ -249,7 +248,7 @@ namespace GarviTro.Tray
                                 log(line);
                             }
                         }
-                        seenLines = lines.Length;
+                        seenLines = Math.Max(seenLines, lines.Length);
                     }
 
                     // The exit check comes after reading, so lines flushed just before exit are
@@ -390,9 +389,12 @@ namespace GarviTro.Tray
                 };
 
                 using var p = Process.Start(psStart);
-                p?.WaitForExit(30000);
-                // Success is reported whenever the process started, even if it timed out after 30
-                // s or failed inside PowerShell.
+                // Past 30 s the step is stopped and reported as a timeout, as RunProcessWithOutput does.
+                if (p != null && !p.WaitForExit(30000))
+                {
+                    try { p.Kill(); } catch { }
+                    return "Papelera de reciclaje: tiempo límite alcanzado (Código: -1).";
+                }
                 return "Papelera de reciclaje vaciada correctamente (Clear-RecycleBin -Force).";
             }
             catch (Exception ex)

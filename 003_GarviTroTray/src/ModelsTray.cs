@@ -385,16 +385,10 @@ public static class MonitorSystemCollector
         }
         catch { }
 
-        // These four share a single try block, so an exception in an earlier call skips the later
-        // ones and their fields keep their defaults.
-        try
-        {
-            snapshot.RustdeskId = RustDeskConfigurator.GetRustDeskId();
-            snapshot.ContpaqiApps = DetectContpaqiApps();
-            snapshot.AntivirusName = GetSecurityCenterProduct("AntivirusProduct", "Windows Defender");
-            snapshot.FirewallName = GetSecurityCenterProduct("FirewallProduct", "Windows Defender Firewall");
-        }
-        catch { }
+        try { snapshot.RustdeskId = RustDeskConfigurator.GetRustDeskId(); } catch { }
+        try { snapshot.ContpaqiApps = DetectContpaqiApps(); } catch { }
+        try { snapshot.AntivirusName = GetSecurityCenterProduct("AntivirusProduct", "Windows Defender"); } catch { }
+        try { snapshot.FirewallName = GetSecurityCenterProduct("FirewallProduct", "Windows Defender Firewall"); } catch { }
 
         return snapshot;
     }

@@ -218,6 +218,8 @@ public class ServiceJobTests
     public void J6_ScheduledRestartRunsOnceAtItsMinute()
     {
         using var h = new ServiceHarness();
+        // The Worker skips a scheduled restart while the machine has been up under 180 s.
+        if (Environment.TickCount64 < 185_000) Thread.Sleep(TimeSpan.FromMilliseconds(185_000 - Environment.TickCount64));
         if (DateTime.Now.Second > 45) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
         var now = DateTime.Now;
         LocalConfigManager.Save(new LocalSettings

@@ -33,8 +33,6 @@ public class SystemInfoCollector
             AgentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0"
         };
 
-        // Any exception in this block skips every later hardware step, so a WMI failure on the OS
-        // query leaves CPU and disk empty too; the network has its own try below.
         try
         {
             // === OS ===
@@ -52,7 +50,14 @@ public class SystemInfoCollector
                         info.RamAvailableGb = Math.Round(freeKb / 1048576m, 2); // KB to GB
                 }
             }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error collecting system info");
+        }
 
+        try
+        {
             // === RAM total ===
             using (var searcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
             {
@@ -64,7 +69,14 @@ public class SystemInfoCollector
                         info.RamTotalGb = Math.Round(totalBytes / 1073741824m, 2); // bytes to GB
                 }
             }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error collecting system info");
+        }
 
+        try
+        {
             // === CPU ===
             using (var searcher = new ManagementObjectSearcher("SELECT Name, NumberOfCores, MaxClockSpeed, LoadPercentage FROM Win32_Processor"))
             {
@@ -82,7 +94,14 @@ public class SystemInfoCollector
                         info.CpuUsagePercent = load;
                 }
             }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error collecting system info");
+        }
 
+        try
+        {
             // === Disco C: ===
             using (var searcher = new ManagementObjectSearcher("SELECT Size, FreeSpace FROM Win32_LogicalDisk WHERE DeviceID='C:'"))
             {
@@ -96,7 +115,6 @@ public class SystemInfoCollector
                         info.DiskFreeGb = Math.Round(freeBytes / 1073741824m, 2);
                 }
             }
-
         }
         catch (Exception ex)
         {
