@@ -71,7 +71,7 @@ public class Worker : BackgroundService
 
             await Task.WhenAll(heartbeatTask, watchdogTask, autoRestartTask, autoUpdateTask);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
         {
             _logger.LogCritical(ex, "Critical error in ExecuteAsync.");
             try { File.WriteAllText(@"C:\ProgramData\GarviTro\crash.txt", ex.ToString()); } catch { }
@@ -311,7 +311,10 @@ public class Worker : BackgroundService
                                 {
                                     await _commandProcessor.ExecuteCommandAsync("REBOOT_PC");
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    _logger.LogError(ex, "No se pudo ejecutar el reinicio automático programado.");
+                                }
 
                                 // Evitar que entre a múltiples bucles
                                 await Task.Delay(TimeSpan.FromMinutes(2), stoppingToken);
@@ -457,6 +460,7 @@ public class Worker : BackgroundService
             }
             else if (command == "RUN_CLEAR_TEMP")
             {
+                if (_currentSettings?.AllowTrayClearTemp != true) return;
                 string resultMsg = await _commandProcessor.ExecuteCommandAsync("CLEAR_TEMP");
                 _ipcServer.BroadcastAlert(resultMsg);
                 return;

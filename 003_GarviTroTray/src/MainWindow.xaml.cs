@@ -551,9 +551,9 @@ namespace GarviTro.Tray
                 _state.AccountId = authInfo.AccountId ?? enroll.AccountId ?? "linked";
                 _state.AccountName = authInfo.AccountName ?? enroll.AccountName;
                 _state.UserId = authInfo.UserId ?? enroll.UserId;
-                _state.UserName = authInfo.UserName;
-                _state.UserEmail = authInfo.UserEmail;
-                _state.ContactPhone = authInfo.Phone;
+                _state.UserName = authInfo.UserName ?? _state.UserName;
+                _state.UserEmail = authInfo.UserEmail ?? _state.UserEmail;
+                _state.ContactPhone = authInfo.Phone ?? _state.ContactPhone;
                 _state.InitialHardwareRegistered = true;
                 // ??= keeps the date of the first registration when the device was already
                 // enrolled anonymously.
@@ -1474,6 +1474,7 @@ namespace GarviTro.Tray
 
                 // It is also added to the list on screen and selected, so it can be run right away
                 // without checking the license again.
+                _availableReports.RemoveAll(r => r.Name.Equals(newReport.Name, StringComparison.OrdinalIgnoreCase));
                 _availableReports.Add(newReport);
                 CboSpecialReports.ItemsSource = null;
                 CboSpecialReports.ItemsSource = _availableReports;
@@ -2327,18 +2328,21 @@ namespace GarviTro.Tray
             {
                 var response = await _http.PostAsJsonAsync("auth/generate-token", new { userId = _pendingTechUserId, accountId });
                 var raw = await response.Content.ReadAsStringAsync();
-                if (!response.IsSuccessStatusCode) { System.Windows.MessageBox.Show("No se pudo generar el token de vinculación.", "Error", MessageBoxButton.OK, MessageBoxImage.Error); return; }
+                if (!response.IsSuccessStatusCode) { System.Windows.MessageBox.Show("No se pudo generar el token de vinculación.", "Error", MessageBoxButton.OK, MessageBoxImage.Error); SetBusy(false, "No se pudo generar el token de vinculación."); return; }
                 var auth = System.Text.Json.JsonSerializer.Deserialize<AuthResponseDto>(raw, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (auth != null && !string.IsNullOrEmpty(auth.EnrollmentToken))
                 {
                     if (await EnrollWithTokenAsync(auth.EnrollmentToken, auth))
                     {
                         await CompleteAccountAndServicesOnboardingAsync();
+                        return;
                     }
                 }
+                System.Windows.MessageBox.Show("No se pudo completar el enrolamiento del dispositivo en el cliente seleccionado.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                SetBusy(false, "No se pudo completar el enrolamiento.");
             }
-            catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); }
-            finally { BtnTechConfirm.IsEnabled = true; SetBusy(false, "Listo."); }
+            catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); SetBusy(false, "Error de conexión."); }
+            finally { BtnTechConfirm.IsEnabled = true; }
         }
 
         private async void BtnRegisterSubmit_Click(object sender, RoutedEventArgs e)
@@ -2391,8 +2395,11 @@ namespace GarviTro.Tray
                     if (await EnrollWithTokenAsync(auth.EnrollmentToken, auth))
                     {
                         await CompleteAccountAndServicesOnboardingAsync();
+                        return;
                     }
                 }
+                System.Windows.MessageBox.Show("La cuenta se creó, pero no se pudo completar el enrolamiento del dispositivo.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                SetBusy(false, "No se pudo completar el enrolamiento.");
             }
             catch (Exception ex) { System.Windows.MessageBox.Show("Error al registrar cuenta: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); SetBusy(false, "Error al registrar cuenta."); }
             finally { BtnRegisterSubmit.IsEnabled = true; }

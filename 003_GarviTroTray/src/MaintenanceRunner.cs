@@ -123,7 +123,7 @@ namespace GarviTro.Tray
                     string userTemp = Path.GetTempPath();
                     if (Directory.Exists(userTemp))
                     {
-                        foreach (var file in Directory.EnumerateFiles(userTemp, "*", SearchOption.AllDirectories))
+                        foreach (var file in Directory.EnumerateFiles(userTemp, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                         {
                             try { File.Delete(file); } catch { }
                         }
@@ -207,7 +207,7 @@ namespace GarviTro.Tray
 
                 // UseShellExecute with the "runas" verb triggers the UAC prompt. If the user
                 // declines, Process.Start throws and the catch below logs a notice.
-                var proc = Process.Start(procInfo);
+                using var proc = Process.Start(procInfo);
                 int seenLines = 0;
                 bool finished = false;
 
@@ -216,6 +216,7 @@ namespace GarviTro.Tray
                     // Polling every 700 ms relays the elevated script's progress, because its
                     // output can't be redirected under runas.
                     await Task.Delay(700);
+                    bool exited = proc.HasExited;
 
                     if (File.Exists(logFile))
                     {
@@ -251,9 +252,9 @@ namespace GarviTro.Tray
                         seenLines = Math.Max(seenLines, lines.Length);
                     }
 
-                    // The exit check comes after reading, so lines flushed just before exit are
-                    // still relayed.
-                    if (proc.HasExited)
+                    // Exit is checked before reading and acted on after it, so lines flushed just
+                    // before exit are still relayed.
+                    if (exited)
                     {
                         break;
                     }
@@ -304,7 +305,7 @@ namespace GarviTro.Tray
                 try
                 {
                     if (!Directory.Exists(dir)) continue;
-                    var allFiles = Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories);
+                    var allFiles = Directory.EnumerateFiles(dir, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                     foreach (var file in allFiles)
                     {
                         try

@@ -650,9 +650,8 @@ ORDER BY [Sistema], [Usuario];";
 
     public static void ExportToPdf(DataTable table, string reportTitle, string filePath)
     {
-        // Math.Max(1, ...) keeps numCols at least 1. With no columns at all, table.Columns[0]
-        // would throw in the loop below.
-        int numCols = Math.Max(1, table.Columns.Count);
+        // With no columns the column loops below do nothing and the page shows only the title.
+        int numCols = table.Columns.Count;
         // US Letter in landscape is 792 points wide. Subtracting 28-point margins on both sides
         // leaves 736 points for the table, which is drawn starting at x = 28.
         double usableWidth = 792.0 - 56.0; // 736 points

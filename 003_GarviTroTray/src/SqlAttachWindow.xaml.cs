@@ -139,9 +139,9 @@ public partial class SqlAttachWindow : Window
             }
             else if (Directory.Exists(TxtFolderPath.Text))
             {
-                // The scan is recursive and stops after the first 500 .mdf or .zip files, which
-                // limits the cost of large folder trees.
-                files = Directory.EnumerateFiles(TxtFolderPath.Text, "*.*", SearchOption.AllDirectories)
+                // The scan is recursive, skips subfolders that can't be read and stops after the
+                // first 500 .mdf or .zip files, which limits the cost of large folder trees.
+                files = Directory.EnumerateFiles(TxtFolderPath.Text, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                     .Where(f => f.EndsWith(".mdf", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                     .Take(500)
                     .ToList();
@@ -374,9 +374,9 @@ public partial class SqlAttachWindow : Window
                     try
                     {
                         // Searches for the exact file name "<dbName>.mdf" through all subfolders.
-                        // An error in one folder, such as access being denied, moves on to the
-                        // next folder.
-                        foundPath = Directory.EnumerateFiles(folder, $"{dbName}.mdf", SearchOption.AllDirectories).FirstOrDefault();
+                        // Subfolders that can't be read are skipped; any other error in one
+                        // folder moves on to the next folder.
+                        foundPath = Directory.EnumerateFiles(folder, $"{dbName}.mdf", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault();
                         if (foundPath != null) break;
                     }
                     catch { /* Ignora accesos denegados o carpetas LIMITADAS */ }

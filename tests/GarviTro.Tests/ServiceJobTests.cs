@@ -81,7 +81,7 @@ public class ServiceJobTests
         using var h = new ServiceHarness();
         h.AddScmService("MSSQL$COMPAC", "SQL Server (COMPAC)", "Stopped");
         h.AddScmService("AppKeyLicenseServer", "CONTPAQi Servidor de Licencias (AppKey)", "Running");
-        h.StartPortal();
+        h.StartPortal("--settings", "{\"allowTrayClearTemp\":true}");
         h.StartService();
         h.WaitForFirstHeartbeat();
 
@@ -180,6 +180,7 @@ public class ServiceJobTests
         else
         {
             Tray("RESTART_CONTPAQI");
+            Tray("RUN_CLEAR_TEMP");
             Thread.Sleep(4000);
             Assert.True(File.Exists(planted));
             Assert.Equal("Stopped", h.ScmStatus("AppKeyLicenseServer"));

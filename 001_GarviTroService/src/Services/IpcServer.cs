@@ -37,8 +37,8 @@ public class IpcServer
         {
             var pipeSecurity = new PipeSecurity();
             pipeSecurity.AddAccessRule(new PipeAccessRule(
-                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-                PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions,
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.InteractiveSid, null),
+                PipeAccessRights.ReadWrite,
                 System.Security.AccessControl.AccessControlType.Allow));
             
             pipeSecurity.AddAccessRule(new PipeAccessRule(
@@ -109,8 +109,11 @@ public class IpcServer
             {
                 if (File.Exists(queueFile))
                 {
-                    string[] lines = File.ReadAllLines(queueFile);
-                    try { File.Delete(queueFile); } catch { }
+                    // Se renombra antes de leer: lo que el Tray agregue después queda en un archivo nuevo.
+                    string taken = queueFile + ".taken";
+                    File.Move(queueFile, taken, true);
+                    string[] lines = File.ReadAllLines(taken);
+                    try { File.Delete(taken); } catch { }
                     
                     foreach (var line in lines)
                     {
