@@ -1724,7 +1724,7 @@ namespace GarviTro.Tray
                     // The app's own background service is always shown as watched, and its
                     // checkbox is disabled. That means it can never be removed from the watchdog
                     // list from this view.
-                    bool isHeartbeat = serviceKey.Equals("GarviTroService", StringComparison.OrdinalIgnoreCase);
+                    bool isGarviTroService = serviceKey.Equals("GarviTroService", StringComparison.OrdinalIgnoreCase);
                     bool isInstalled = info.State != ResolvedServiceState.NotInstalled;
 
                     rows.Add(new ServiceRowViewModel
@@ -1735,8 +1735,8 @@ namespace GarviTro.Tray
                         StatusBadgeText = badge,
                         BadgeBg = bg,
                         BadgeFg = fg,
-                        IsWatchdogEnabled = isHeartbeat || cfg.WatchdogServices.Contains(serviceKey),
-                        CanToggleWatchdog = !isHeartbeat && isInstalled,
+                        IsWatchdogEnabled = isGarviTroService || cfg.WatchdogServices.Contains(serviceKey),
+                        CanToggleWatchdog = !isGarviTroService && isInstalled,
                         ActionButtonText = info.State == ResolvedServiceState.Running ? "🔄 Reiniciar" : "▶️ Iniciar",
                         CanStartOrRestart = isInstalled && info.State != ResolvedServiceState.Starting
                     });

@@ -55,10 +55,10 @@ namespace GarviTro.Tray
 
             // Cleanmgr is included because it writes HKLM registry values and deletes from Windows
             // folders. Only the recycle bin step runs without elevation.
-            bool needsElevationForDismSfc = options.RunDism || options.RunSfc || options.RunCleanmgr;
+            bool needsElevation = options.RunDism || options.RunSfc || options.RunCleanmgr;
             bool isElevated = IsProcessElevated();
 
-            if (needsElevationForDismSfc && !isElevated)
+            if (needsElevation && !isElevated)
             {
                 // When not elevated, the whole batch goes through one UAC prompt. Temp cleanup and
                 // the recycle bin run first as the current user.

@@ -321,7 +321,7 @@ public static class MonitorSystemCollector
                 snapshot.OsBuild = (mo["BuildNumber"]?.ToString()?.Trim() ?? "");
                 // FreePhysicalMemory is in kilobytes, so it is divided by 1024² to get GB: 8388608
                 // KB gives 8.00.
-                if (ulong.TryParse(mo["FreePhysicalMemory"]?.ToString(), out var free1024)) snapshot.RamAvailableGb = Math.Round((decimal)free1024 / (1024 * 1024), 2);
+                if (ulong.TryParse(mo["FreePhysicalMemory"]?.ToString(), out var freeKb)) snapshot.RamAvailableGb = Math.Round((decimal)freeKb / (1024 * 1024), 2);
             }
         }
         catch { }
