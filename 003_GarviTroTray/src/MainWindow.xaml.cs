@@ -111,8 +111,7 @@ namespace GarviTro.Tray
             // The RustDesk check runs first, so its ID can replace the one from the system
             // collector below.
             var rdResult = await RustDeskConfigurator.CheckOrConfigureOnStartupAsync();
-            var snapshot = await Task.Run(() => MonitorSystemCollector.Collect());
-            _currentSnapshot = snapshot;
+            _currentSnapshot = await Task.Run(MonitorSystemCollector.Collect);
             // The collector's RustDesk ID is kept unless the configurator returned a non-empty
             // one.
             if (!string.IsNullOrWhiteSpace(rdResult.RustDeskId))
@@ -508,8 +507,7 @@ namespace GarviTro.Tray
             {
                 // A fresh snapshot is taken so the enrollment carries current hardware figures
                 // rather than the startup ones.
-                var currentSnapshot = await Task.Run(() => MonitorSystemCollector.Collect());
-                _currentSnapshot = currentSnapshot;
+                _currentSnapshot = await Task.Run(MonitorSystemCollector.Collect);
 
                 var payload = new
                 {
@@ -586,8 +584,7 @@ namespace GarviTro.Tray
         {
             try
             {
-                var freshSnapshot = await Task.Run(() => MonitorSystemCollector.Collect());
-                _currentSnapshot = freshSnapshot;
+                _currentSnapshot = await Task.Run(MonitorSystemCollector.Collect);
                 UpdateTopResourceBar();
 
                 if (string.IsNullOrEmpty(_state.DeviceSecret))

@@ -464,8 +464,7 @@ namespace GarviTro.Tray
 
             // After a normal exit the process has closed stdout, so this Result does not block for
             // long.
-            string outStr = outTask.Result;
-            return (p.ExitCode, outStr);
+            return (p.ExitCode, outTask.Result);
         }
     }
 }

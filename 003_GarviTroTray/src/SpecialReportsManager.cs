@@ -547,7 +547,6 @@ ORDER BY [Sistema], [Usuario];";
             ? selectedCompany.DatabaseName.Replace("]", "]]")
             : "master";
 
-        string finalQuery = sqlQuery;
         string compName = (selectedCompany != null && !selectedCompany.IsGeneralPlaceholder) ? selectedCompany.CompanyName.Replace("'", "''") : "Todas las empresas";
         string compId = (selectedCompany?.Id ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
         string sysFilter = (selectedCompany != null && !selectedCompany.IsGeneralPlaceholder)
@@ -557,7 +556,7 @@ ORDER BY [Sistema], [Usuario];";
         // The double-brace forms must be replaced before the single-brace ones. If the order were
         // reversed, "{{EMPRESA_BD}}" would become "{value}" with stray braces left around it.
         // Matching ignores case.
-        return finalQuery.Replace("{{EMPRESA_BD}}", targetCatalog, StringComparison.OrdinalIgnoreCase)
+        return sqlQuery.Replace("{{EMPRESA_BD}}", targetCatalog, StringComparison.OrdinalIgnoreCase)
                          .Replace("{EMPRESA_BD}", targetCatalog, StringComparison.OrdinalIgnoreCase)
                          .Replace("{{BD_EMPRESA}}", targetCatalog, StringComparison.OrdinalIgnoreCase)
                          .Replace("{BD_EMPRESA}", targetCatalog, StringComparison.OrdinalIgnoreCase)
@@ -854,11 +853,7 @@ ORDER BY [Sistema], [Usuario];";
             // backslash-escaped.
             if (c == '(' || c == ')' || c == '\\') sb.Append('\\').Append(c);
             else if (c >= 32 && c <= 126) sb.Append(c);
-            else if (c >= 160 && c <= 255)
-            {
-                int code = (int)c;
-                sb.Append('\\').Append(Convert.ToString(code, 8).PadLeft(3, '0'));
-            }
+            else if (c >= 160 && c <= 255) sb.Append('\\').Append(Convert.ToString(c, 8).PadLeft(3, '0'));
             else sb.Append(' ');
         }
         return sb.ToString();
