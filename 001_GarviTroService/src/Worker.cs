@@ -15,7 +15,7 @@ public class Worker : BackgroundService
     private readonly IpcServer _ipcServer;
     private readonly CommandProcessor _commandProcessor;
     private readonly AutoUpdater _autoUpdater;
-    private GarviTro.Shared.Models.DeviceSettings _currentSettings = null!;
+    private DeviceSettings? _currentSettings;
     private bool _heartbeatActive = true;
     private readonly DateTime _serviceStartTime = DateTime.Now;
 
